@@ -181,6 +181,10 @@ namespace MatchStatsExample
                     button.onClick.Invoke();
                     break;
                 case "endmenu":
+                    if (!Chainloader.PluginInfos.ContainsKey("io.olavim.rounds.rwf"))
+                    {
+                        throw new InvalidOperationException("the end-of-game menu mod is not loaded");
+                    }
                     new RWF.RoundEndHandler(menu).OpenGameOverMenu();
                     break;
                 case "marker":

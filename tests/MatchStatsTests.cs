@@ -279,11 +279,13 @@ namespace RoundsMatchStats.Tests
             Play("damage 1 120 0", "score 0 1 0", "end");
             Assert.Equal(kills + 1, Pref("MatchStatsKills"));
             Assert.Equal(dealt + 100, Pref("MatchStatsDamage dealt to players"));
-            Assert.True(Pref("MatchStatsBiggest hit") >= 120f);
+            float biggest = Pref("MatchStatsBiggest hit");
+            Assert.True(biggest >= 120f);
             Assert.Equal(won + 1, Pref("GamesGames won"));
             Match();
-            Play("score 1 1 0", "end");
+            Play("damage 1 50 0", "score 1 1 0", "end");
             Assert.Equal(lost + 1, Pref("GamesGames lost"));
+            Assert.Equal(biggest, Pref("MatchStatsBiggest hit"));
         }
 
         [Fact]
