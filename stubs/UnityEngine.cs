@@ -330,8 +330,6 @@ namespace UnityEngine
     {
         None = 0,
         Tab = 9,
-        Return = 13,
-        Escape = 27,
         Space = 32,
         S = 115,
         W = 119,
