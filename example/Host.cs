@@ -218,11 +218,12 @@ namespace MatchStatsExample
                     }
                     break;
                 case "show":
-                    if (Shown().Count == 0)
+                    var texts = Shown();
+                    if (texts.Count == 0)
                     {
                         output.WriteLine("  (scoreboard hidden)");
                     }
-                    foreach (var shown in Shown())
+                    foreach (var shown in texts)
                     {
                         output.WriteLine("  " + shown);
                     }
