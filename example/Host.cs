@@ -29,6 +29,7 @@ namespace MatchStatsExample
         private readonly RWF.UI.PopUpMenu menu = new RWF.UI.PopUpMenu();
         private readonly Dictionary<int, ProjectileHit> bullets = new Dictionary<int, ProjectileHit>();
         private GameModeHandler mode;
+        private bool menuOpened;
 
         public Host(bool rwf, bool stats, TextWriter output)
         {
@@ -102,12 +103,18 @@ namespace MatchStatsExample
                     PhotonNetwork.IsMasterClient = a[0] == "host";
                     break;
                 case "mode":
-                    mode = new GameModeHandler();
-                    if (a.Length > 2)
+                    if (a.Length < 2)
                     {
-                        mode.Settings["pointsToWinRound"] = Int(a[2]);
+                        throw new ArgumentException("mode needs an id");
                     }
-                    GameModeManager.SetGameMode(a[1], mode);
+                    mode = new GameModeHandler();
+                    int words = a.Length - 1;
+                    if (words > 1 && int.TryParse(a[words], NumberStyles.Integer, CultureInfo.InvariantCulture, out int points))
+                    {
+                        mode.Settings["pointsToWinRound"] = points;
+                        words--;
+                    }
+                    GameModeManager.SetGameMode(string.Join(" ", a, 1, words), mode);
                     break;
                 case "start":
                     GameModeManager.TriggerHook("GameStart");
@@ -166,6 +173,10 @@ namespace MatchStatsExample
                     cardChoice.RPCA_DoEndPick(Int(a[1]));
                     break;
                 case "score":
+                    if (mode == null)
+                    {
+                        throw new InvalidOperationException("no game mode; give mode first");
+                    }
                     mode.SetTeamScore(Int(a[1]), new TeamScore(Int(a[3]), Int(a[2])));
                     break;
                 case "key":
@@ -186,8 +197,13 @@ namespace MatchStatsExample
                         throw new InvalidOperationException("the end-of-game menu mod is not loaded");
                     }
                     new RWF.RoundEndHandler(menu).OpenGameOverMenu();
+                    menuOpened = true;
                     break;
                 case "marker":
+                    if (!menuOpened)
+                    {
+                        throw new InvalidOperationException("the end-of-game menu has not been opened");
+                    }
                     menu.SetChoice(Int(a[1]));
                     break;
                 case "choose":

@@ -2,10 +2,13 @@
  * Stand-in for the BepInEx mod loader: the plug-in base class with its logger and config, the
  * plug-in attributes, and the chainloader's list of loaded plug-ins. The host (the example or a
  * test) does the loader's part: it registers plug-ins in Chainloader.PluginInfos and adds them to
- * GameObjects. Config entries live in memory; no .cfg file is read or written.
+ * GameObjects. Each plug-in's config entries are read from BepInEx/config/<GUID>.cfg under the
+ * working directory, the game's folder; the file is never written.
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -18,8 +21,11 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
+            this.GUID = GUID;
             this.Name = Name;
         }
+
+        public string GUID { get; }
 
         public string Name { get; }
     }
@@ -59,7 +65,7 @@ namespace BepInEx
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info != null ? info.Name : GetType().Name);
-            Config = new ConfigFile();
+            Config = new ConfigFile(Path.Combine("BepInEx", "config", (info != null ? info.GUID : GetType().Name) + ".cfg"));
         }
 
         protected ManualLogSource Logger { get; }
@@ -87,16 +93,66 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<string, object> entries = new Dictionary<string, object>();
+        private readonly string path;
 
-        /// <summary>The entry under section and key, made with the default value on first bind.</summary>
+        public ConfigFile(string path)
+        {
+            this.path = path;
+        }
+
+        /// <summary>
+        /// The entry under section and key, made on first bind with the value the file holds as a
+        /// "Key = Value" line under "[Section]", or with the default when the file or the line is
+        /// missing or the value doesn't parse.
+        /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (!entries.TryGetValue(section + "." + key, out var entry))
             {
-                entry = new ConfigEntry<T> { Value = defaultValue };
+                entry = new ConfigEntry<T> { Value = Read(section, key, out var text) && TryParse(text, out T value) ? value : defaultValue };
                 entries[section + "." + key] = entry;
             }
             return (ConfigEntry<T>)entry;
+        }
+
+        private bool Read(string section, string key, out string text)
+        {
+            text = null;
+            if (!File.Exists(path))
+            {
+                return false;
+            }
+            string current = null;
+            foreach (var raw in File.ReadAllLines(path))
+            {
+                string line = raw.Trim();
+                int eq = line.IndexOf('=');
+                if (line.StartsWith("[") && line.EndsWith("]"))
+                {
+                    current = line.Substring(1, line.Length - 2).Trim();
+                }
+                else if (!line.StartsWith("#") && eq > 0 && current == section && line.Substring(0, eq).Trim() == key)
+                {
+                    text = line.Substring(eq + 1).Trim();
+                }
+            }
+            return text != null;
+        }
+
+        /// <summary>An enum value by its name, a bool as true or false.</summary>
+        private static bool TryParse<T>(string text, out T value)
+        {
+            object parsed = null;
+            if (typeof(T).IsEnum && Enum.GetNames(typeof(T)).Contains(text))
+            {
+                parsed = Enum.Parse(typeof(T), text);
+            }
+            else if (typeof(T) == typeof(bool) && bool.TryParse(text, out bool flag))
+            {
+                parsed = flag;
+            }
+            value = parsed is T t ? t : default;
+            return parsed != null;
         }
     }
 }

@@ -286,6 +286,11 @@ namespace RoundsMatchStats.Tests
             Play("damage 1 50 0", "score 1 1 0", "end");
             Assert.Equal(lost + 1, Pref("GamesGames lost"));
             Assert.Equal(biggest, Pref("MatchStatsBiggest hit"));
+            float played = Pref("GamesGames played");
+            Match("mode Arms race 2");
+            Play("damage 1 120 0", "score 0 1 0", "end");
+            Assert.Equal(played, Pref("GamesGames played"));
+            Assert.Equal(kills + 2, Pref("MatchStatsKills"));
         }
 
         [Fact]
