@@ -93,50 +93,46 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly Dictionary<string, object> entries = new Dictionary<string, object>();
-        private readonly string path;
+        private readonly Dictionary<string, string> lines = new Dictionary<string, string>();
 
+        /// <summary>Reads each "Key = Value" line under its "[Section]"; "#" starts a comment line.</summary>
         public ConfigFile(string path)
         {
-            this.path = path;
-        }
-
-        /// <summary>
-        /// The entry under section and key, made on first bind with the value the file holds as a
-        /// "Key = Value" line under "[Section]", or with the default when the file or the line is
-        /// missing or the value doesn't parse.
-        /// </summary>
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-        {
-            if (!entries.TryGetValue(section + "." + key, out var entry))
-            {
-                entry = new ConfigEntry<T> { Value = Read(section, key, out var text) && TryParse(text, out T value) ? value : defaultValue };
-                entries[section + "." + key] = entry;
-            }
-            return (ConfigEntry<T>)entry;
-        }
-
-        private bool Read(string section, string key, out string text)
-        {
-            text = null;
             if (!File.Exists(path))
             {
-                return false;
+                return;
             }
-            string current = null;
+            string section = null;
             foreach (var raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
                 int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    current = line.Substring(1, line.Length - 2).Trim();
+                    section = line.Substring(1, line.Length - 2).Trim();
                 }
-                else if (!line.StartsWith("#") && eq > 0 && current == section && line.Substring(0, eq).Trim() == key)
+                else if (!line.StartsWith("#") && eq > 0 && section != null)
                 {
-                    text = line.Substring(eq + 1).Trim();
+                    lines[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                 }
             }
-            return text != null;
+        }
+
+        /// <summary>
+        /// The entry under section and key, made on first bind with the value the file holds, or
+        /// with the default when the file or the line is missing or the value doesn't parse.
+        /// </summary>
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+        {
+            if (!entries.TryGetValue(section + "." + key, out var entry))
+            {
+                entry = new ConfigEntry<T>
+                {
+                    Value = lines.TryGetValue(section + "." + key, out var text) && TryParse(text, out T value) ? value : defaultValue
+                };
+                entries[section + "." + key] = entry;
+            }
+            return (ConfigEntry<T>)entry;
         }
 
         /// <summary>An enum value by its name, a bool as true or false.</summary>
