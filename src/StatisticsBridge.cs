@@ -233,10 +233,7 @@ namespace RoundsMatchStats
             // Dealt and taken damage also feed the plugin's own "Gun" and "Player" totals, outside
             // this page.
             Add("Gun", "Total damage", me.dealt);
-            if (local.playerID != 0)
-            {
-                Add("Player", "Total damage received", me.taken);
-            }
+            Add("Player", "Total damage received", me.taken);
 
             // Games and rounds from the team scores; skipped for Arms race.
             if (UnboundLib.GameModes.GameModeManager.CurrentHandlerID != "Arms race")

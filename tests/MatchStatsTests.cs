@@ -275,9 +275,10 @@ namespace RoundsMatchStats.Tests
             Play("statsmenu");
             Assert.Contains("[Match Stats]" + Environment.NewLine + "  Kills: ", output.ToString());
             float kills = Pref("MatchStatsKills"), dealt = Pref("MatchStatsDamage dealt to players"), won = Pref("GamesGames won");
-            float lost = Pref("GamesGames lost");
-            Play("damage 1 120 0", "score 0 1 0", "end");
+            float lost = Pref("GamesGames lost"), received = Pref("PlayerTotal damage received");
+            Play("damage 0 20 1", "damage 1 120 0", "score 0 1 0", "end");
             Assert.Equal(kills + 1, Pref("MatchStatsKills"));
+            Assert.Equal(received + 20, Pref("PlayerTotal damage received"));
             Assert.Equal(dealt + 100, Pref("MatchStatsDamage dealt to players"));
             float biggest = Pref("MatchStatsBiggest hit");
             Assert.True(biggest >= 120f);
