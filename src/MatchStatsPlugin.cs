@@ -29,7 +29,7 @@ namespace RoundsMatchStats
     [BepInDependency("BossSloth.rounds.Stats", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.willis.rounds.unbound")]
     [BepInDependency("io.olavim.rounds.rwf", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInPlugin("com.roundscompatfixes.matchstats", "Match Stats", "1.2.0")]
+    [BepInPlugin(ModId, ModName, Version)]
     [BepInProcess("Rounds.exe")]
     public class MatchStatsPlugin : BaseUnityPlugin
     {
