@@ -86,13 +86,13 @@ namespace RoundsMatchStats
 
         // The end of the whole game. Full results, plus the choice, which only exists
         // on the host: a client has no say in what the host does next.
-        internal static void ShowGameOver(bool host, string host_name)
+        internal static void ShowGameOver(bool host, string name)
         {
             // Set before Show so the first Refresh already uses the game-over layout: at most four
             // awards, a shorter timeline, the choice bar and the "Winner:" wording.
             gameOver = true;
             isHost = host;
-            hostName = host_name;
+            hostName = name;
             // The end screen always opens on the players page.
             tab = 0;
             Show("MATCH STATS");

@@ -247,10 +247,10 @@ namespace RoundsMatchStats
                     ? Tracker.Stats.Values.Max(x => x.roundsWon) : 0;
                 // A game counts as won only when the local team alone holds the highest round
                 // count; a tie at the top, or no rounds at all, records a loss.
-                bool won_game = best > 0 && won == best
+                bool wonGame = best > 0 && won == best
                     && Tracker.Stats.Values.Where(x => x.roundsWon == best).Select(x => x.teamID).Distinct().Count() == 1;
                 Add("Games", "Games played", 1f);
-                Add("Games", won_game ? "Games won" : "Games lost", 1f);
+                Add("Games", wonGame ? "Games won" : "Games lost", 1f);
                 Add("Games", "Rounds played", played);
                 Add("Games", "Rounds won", won);
                 Add("Games", "Rounds lost", played - won);
