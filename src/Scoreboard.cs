@@ -287,9 +287,8 @@ namespace RoundsMatchStats
 
             var button = back.gameObject.AddComponent<Button>();
             button.targetGraphic = back;
-            int captured = index;
             // A click sets the tab and redraws, which also recolours both tabs.
-            button.onClick.AddListener(() => SetTab(captured));
+            button.onClick.AddListener(() => SetTab(index));
 
             var text = NewText(back.transform, "Label", "<b>" + label + "</b>", 0f, 0f, 230f, 46f, 22f,
                 TextAlignmentOptions.Center, on ? Hex("151515") : TextDim);

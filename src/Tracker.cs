@@ -448,11 +448,8 @@ namespace RoundsMatchStats
                         }
                     }
 
-                    LastHit hit;
-                    hit.attacker = damagingPlayer.playerID;
-                    hit.time = Time.time;
                     // Overwrites any earlier entry, so the latest attacker gets the credit.
-                    lastHit[victim.playerID] = hit;
+                    lastHit[victim.playerID] = new LastHit { attacker = damagingPlayer.playerID, time = Time.time };
                 }
                 catch (Exception ex)
                 {
