@@ -357,12 +357,12 @@ namespace RoundsMatchStats
 
         // ----------------------------------------------------------------- columns
 
+        /// <summary>
+        /// One column of the players table: the header, the number used for comparison, the text
+        /// shown, and the direction of the highlight.
+        /// </summary>
         readonly struct Col
         {
-            /// <summary>
-            /// One column of the players table: the header, the number used for comparison, the
-            /// text shown, and the direction of the highlight.
-            /// </summary>
             public readonly string head;
             public readonly Func<PlayerStats, float> value;
             public readonly Func<PlayerStats, string> show;
